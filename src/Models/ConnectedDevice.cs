@@ -8,26 +8,6 @@ using Version = System.Version;
 namespace MultiSportFirmwareReprogrammer.Models
 {
   /// <summary>
-  /// Defines each of the device types that the programmer supports.
-  /// </summary>
-  public enum DeviceType
-  {
-    /// <summary>
-    /// Members take implicit values from 0 in this order, so inserting one renumbers every member
-    /// after it. None is the fallback for unrecognised product strings.
-    /// </summary>
-    Wa2,
-    TableTop,
-    Scoreboard5640,
-    DeckClock5641,
-    PaceClock5641,
-    SwimScoreboard5640,
-    Gen7TimerSBC,
-    Gen7TimerTC,
-    None,
-  }
-
-  /// <summary>
   /// Defines a connected device.
   /// </summary>
   public class ConnectedDevice : NotificationObject

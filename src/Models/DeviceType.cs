@@ -34,5 +34,12 @@ namespace MultiSportFirmwareReprogrammer.Models
 
 		[DescriptionAttribute("Gen7 Timer SBC")]
 		Gen7TimerSBC = 8,
+
+		/// <summary>
+		/// The Gen7 timer's board behind a D2XX port other than the timing controller's: the same
+		/// board as Gen7TimerSBC, so a "7timerscbd" package matches it.
+		/// </summary>
+		[DescriptionAttribute("Gen7 Timer Port")]
+		Gen7TimerPort = Gen7TimerSBC,
 	}
 }

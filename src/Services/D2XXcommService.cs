@@ -338,7 +338,7 @@ namespace MultiSportFirmwareReprogrammer.Services
               SendAck(_incomingFrameId, _deviceId, ReceivedMessageStatus.Good);
 
               //at this point we will have the packet param(s) + data bytes but no checksum/frame param/length bytes
-              ProcessReceivedMessage(new ReceivedMessage(plainData, new List<byte>(), _deviceId, _incomingFrameId), _stopwatch.Elapsed);
+              ProcessReceivedMessage(new ReceivedMessage(plainData, new List<byte>(), _deviceId, _incomingFrameId, 0), _stopwatch.Elapsed);
             }
             else
             {
@@ -407,7 +407,7 @@ namespace MultiSportFirmwareReprogrammer.Services
                   {
                     try
                     {
-                      ProcessReceivedMessage(new ReceivedMessage(new List<byte>(), new List<byte>(), _deviceId, _incomingFrameId), _stopwatch.Elapsed);
+                      ProcessReceivedMessage(new ReceivedMessage(new List<byte>(), new List<byte>(), _deviceId, _incomingFrameId, 0), _stopwatch.Elapsed);
                     }
                     catch(Exception)
                     {
@@ -542,7 +542,7 @@ namespace MultiSportFirmwareReprogrammer.Services
     {
       var commandTimedOut = 500; //ms
 
-      var command = CommandLibrary.Get_RequestFirmwareVersion(_isTimingController, OnMessageTimedOut, millisecondTimeout: commandTimedOut);
+      var command = CommandLibrary.Get_RequestFirmwareVersion(_isTimingController, OnMessageTimedOut, timeoutInterval: commandTimedOut);
 
       if (command == null)
         return;
@@ -552,7 +552,7 @@ namespace MultiSportFirmwareReprogrammer.Services
 
     private void SendAck(byte frameId, ushort deviceId, ReceivedMessageStatus status)
     {
-      if (!frameId.IsInRange(1, 15))
+      if (!frameId.IsInRange<byte>(1, 15))
         return;
 
       if (!LegalDevices.AllLegalDevices.Contains(deviceId))
@@ -655,7 +655,7 @@ namespace MultiSportFirmwareReprogrammer.Services
 
       var data = _parser.GetPacket(currentN);
       var commandTimedOut= 50;  //ms
-      var command = CommandLibrary.Get_SendRequestedPacket(_isTimingController, 0, packetMsb, packetLsb, data, OnMessageTimedOut, millisecondTimeout: commandTimedOut);
+      var command = CommandLibrary.Get_SendRequestedPacket(_isTimingController, 0, packetMsb, packetLsb, data, OnMessageTimedOut, timeoutInterval: commandTimedOut);
 
       if (command == null)
         return;
@@ -670,7 +670,7 @@ namespace MultiSportFirmwareReprogrammer.Services
     {
       var commandTimedOut = 500; //ms
 
-      var command = CommandLibrary.Get_SendUpdateNotification(_isTimingController, 0, lengthMsb, lengthLsb, OnMessageTimedOut, millisecondTimeout: commandTimedOut);
+      var command = CommandLibrary.Get_SendUpdateNotification(_isTimingController, 0, lengthMsb, lengthLsb, OnMessageTimedOut, timeoutInterval: commandTimedOut);
 
       if (command == null)
         return;
@@ -685,7 +685,7 @@ namespace MultiSportFirmwareReprogrammer.Services
       if (ConnectedDevice.DeviceType != DeviceType.Gen7TimerTC)
         return;
 
-      var command = CommandLibrary.Get_TcRequestMode(OnMessageTimedOut, millisecondTimeout: commandTimedOut);
+      var command = CommandLibrary.Get_TcRequestMode(OnMessageTimedOut, timeoutInterval: commandTimedOut);
 
       if (command == null)
         return;
@@ -700,7 +700,7 @@ namespace MultiSportFirmwareReprogrammer.Services
       if (ConnectedDevice.DeviceType != DeviceType.Gen7TimerTC)
         return;
 
-      var command = CommandLibrary.Get_TcSetAdcMeasurementMode(setToOn, OnMessageTimedOut, millisecondTimeout: commandTimedOut);
+      var command = CommandLibrary.Get_TcSetAdcMeasurementMode(setToOn, OnMessageTimedOut, timeoutInterval: commandTimedOut);
 
       if (command == null)
         return;
@@ -715,7 +715,7 @@ namespace MultiSportFirmwareReprogrammer.Services
       if (ConnectedDevice.DeviceType != DeviceType.Gen7TimerTC)
         return;
 
-      var command = CommandLibrary.Get_TcSetState(stateMsb, stateLsb, OnMessageTimedOut, millisecondTimeout: commandTimedOut);
+      var command = CommandLibrary.Get_TcSetState(stateMsb, stateLsb, OnMessageTimedOut, timeoutInterval: commandTimedOut);
 
       if (command == null)
         return;

@@ -8,11 +8,11 @@ using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
 
-using ColoradoTime.FtdiWrapper;
+using LanviTia.FtdiWrapper;
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Prism.Logging;
 using MultiSportFirmwareReprogrammer.Events;
-using MultiSportFirmwareReprogrammer.Extensions;
+using MultiSportFirmwareReprogrammer.ExtensionMethods;
 using MultiSportFirmwareReprogrammer.Interfaces;
 using MultiSportFirmwareReprogrammer.Models;
 
@@ -1233,15 +1233,15 @@ namespace MultiSportFirmwareReprogrammer.Services
                 }
                 catch (ArgumentNullException)
                 {
-                    _logger.Log("ArgumentNullException: SetupSerialPort", Category.Exception, Priority.None);
+                    _logger.Log("ArgumentNullException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
                 }
                 catch (ArgumentException)
                 {
-                    _logger.Log("ArgumentException: SetupSerialPort", Category.Exception, Priority.None);
+                    _logger.Log("ArgumentException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
                 }
                 catch (InvalidOperationException)
                 {
-                    _logger.Log("InvalidOperationException: SetupSerialPort", Category.Exception, Priority.None);
+                    _logger.Log("InvalidOperationException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
                 }
                 try
                 {
@@ -1249,29 +1249,29 @@ namespace MultiSportFirmwareReprogrammer.Services
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    _logger.Log("UnauthorizedAccessException: SetupSerialPort", Category.Exception, Priority.None);
+                    _logger.Log("UnauthorizedAccessException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
                 }
                 catch (ArgumentOutOfRangeException)
                 {
-                    _logger.Log("ArgumentOutOfRangeException: SetupSerialPort", Category.Exception, Priority.None);
+                    _logger.Log("ArgumentOutOfRangeException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
                 }
                 catch (ArgumentException)
                 {
-                    _logger.Log("ArgumentException: SetupSerialPort", Category.Exception, Priority.None);
+                    _logger.Log("ArgumentException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
                 }
                 catch (IOException)
                 {
-                    _logger.Log("IOException: SetupSerialPort", Category.Exception, Priority.None);
+                    _logger.Log("IOException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
                 }
                 catch (InvalidOperationException)
                 {
-                    _logger.Log("InvalidOperationException: SetupSerialPort", Category.Exception, Priority.None);
+                    _logger.Log("InvalidOperationException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
                 }
 
                 if (_serialPort.IsOpen)
                 {
                     _comPort = comPort;
-                    _logger.Log("SerialPort Open", Category.Info, Priority.None);
+                    _logger.Log("SerialPort Open", Microsoft.Practices.Prism.Logging.Category.Info, Priority.None);
                 }
             }
         }

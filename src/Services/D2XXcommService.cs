@@ -555,7 +555,7 @@ namespace MultiSportFirmwareReprogrammer.Services
       if (!frameId.IsInRange<byte>(1, 15))
         return;
 
-      if (!LegalDevices.AllLegalDevices.Contains(deviceId))
+      if (status != ReceivedMessageStatus.BadDestination && !LegalDevices.AllLegalDevices.Contains(deviceId))
         return;
 
       // translate our status to a byte before failing.

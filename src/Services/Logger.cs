@@ -36,6 +36,24 @@ namespace MultiSportFirmwareReprogrammer.Services
     private readonly Timer _logTimer = new Timer(20.0);
 
     /// <summary>
+    /// Sets the prefixes, finds the log directory, hooks the timer that appends the queued logs,
+    /// and starts the first dated log file.
+    /// </summary>
+    public Logger()
+    {
+      _fileLock = new object();
+      _debugPrefix = "DEBUG: ";
+      _warningPrefix = "WARNING: ";
+      _errorPrefix = "ERROR: ";
+      _exceptionPrefix = "EXCEPTION: ";
+      _inputPrefix = "INPUT: ";
+      _outputPrefix = "OUTPUT: ";
+      _logDirectoryPath = GetLogDirectoryPath();
+      _logTimer.Elapsed += OnLogTimerElapsed;
+      UpdateLogFilePath();
+    }
+
+    /// <summary>
     /// Enqueue a given string for eventual logging.
     /// </summary>
     /// <param name="timestamp">The time the log was timestamped at.</param>

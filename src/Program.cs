@@ -98,7 +98,11 @@ namespace MultiSportFirmwareReprogrammer
                 services.Add(service);
             }
             SpinWait.SpinUntil(() => { lock (devices) { return devices.Count >= services.Count; } }, AnswerBound);
-            var identified = devices.ToList();
+            List<ConnectedDevice> identified;
+            lock (devices)
+            {
+                identified = devices.ToList();
+            }
 
             // A wireless adapter or table top is identified once it has given its MAC address.
             foreach (var device in identified.Where(d => d.DeviceType == DeviceType.Wa2 || d.DeviceType == DeviceType.TableTop))

@@ -22,6 +22,7 @@ namespace MultiSportFirmwareReprogrammer
         private static readonly TimeSpan AnswerBound = TimeSpan.FromSeconds(3);
         private static readonly TimeSpan UploadQuietBound = TimeSpan.FromSeconds(10);
         private static readonly TimeSpan TimeOfDayWait = TimeSpan.FromMilliseconds(2500);
+        private static readonly TimeSpan EscapeWait = TimeSpan.FromMilliseconds(500);
 
         public static int Main(string[] args)
         {
@@ -126,6 +127,10 @@ namespace MultiSportFirmwareReprogrammer
                 foreach (var subDevice in identified.SelectMany(d => d.SubDevices).Where(s => s.DeviceType == productType).ToList())
                 {
                     Upload(() => subDevice.ParentDevice.CommService.UploadFirmware(parser, subDevice));
+                    // The radio upload leaves the adapter in direct radio mode; the escape takes it
+                    // out, and its 0x0F 0x05 confirmation is given a short while to come back.
+                    subDevice.ParentDevice.CommService.ExitDirectRadioMode();
+                    Thread.Sleep(EscapeWait);
                 }
             }
 

@@ -10,7 +10,7 @@ namespace MultiSportFirmwareReprogrammer.Tests
 {
     public class FirmwarePackageTests
     {
-        private static string MakePackage(string directory, params string[] entries)
+        internal static string MakePackage(string directory, params string[] entries)
         {
             var package = Path.Combine(directory, "firmware.fwp");
             using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))

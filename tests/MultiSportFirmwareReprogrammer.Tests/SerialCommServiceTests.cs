@@ -17,9 +17,9 @@ namespace MultiSportFirmwareReprogrammer.Tests
     /// </summary>
     public sealed class SerialCommServiceTests : IDisposable
     {
-        private static readonly byte[] AdapterMac = { 0x00, 0x13, 0xA2, 0x00, 0x40, 0x8B, 0x9C, 0x01 };
-        private static readonly byte[] ScoreboardMac = { 0x00, 0x13, 0xA2, 0x00, 0x41, 0x22, 0x83, 0xF0 };
-        private static readonly byte[] ClockMac = { 0x00, 0x13, 0xA2, 0x00, 0x41, 0x22, 0x04, 0x05 };
+        internal static readonly byte[] AdapterMac = { 0x00, 0x13, 0xA2, 0x00, 0x40, 0x8B, 0x9C, 0x01 };
+        internal static readonly byte[] ScoreboardMac = { 0x00, 0x13, 0xA2, 0x00, 0x41, 0x22, 0x83, 0xF0 };
+        internal static readonly byte[] ClockMac = { 0x00, 0x13, 0xA2, 0x00, 0x41, 0x22, 0x04, 0x05 };
 
         private readonly PtyDevice _device = new PtyDevice();
         private readonly SerialCommService _service;
@@ -46,7 +46,7 @@ namespace MultiSportFirmwareReprogrammer.Tests
         /// <summary>
         /// A wired frame: 0x80 0x1f CMD LEN DATA... CHECKSUM, the checksum the 7-bit sum before it.
         /// </summary>
-        private static byte[] Frame(byte command, params byte[] data)
+        internal static byte[] Frame(byte command, params byte[] data)
         {
             var frame = new byte[] { 0x80, 0x1f, command, (byte)(data.Length + 1) }.Concat(data).ToList();
             frame.Add((byte)(frame.Sum(b => b) & 0x7f));
@@ -57,7 +57,7 @@ namespace MultiSportFirmwareReprogrammer.Tests
         /// A MAC address as the wire carries it: the low seven bits of each byte, then the high
         /// bits as two nibble bytes.
         /// </summary>
-        private static byte[] SevenBitMac(byte[] mac)
+        internal static byte[] SevenBitMac(byte[] mac)
         {
             var highBits = Enumerable.Range(0, 8).Sum(i => (mac[i] >> 7) << i);
             return mac.Select(b => (byte)(b & 0x7f)).Concat(new[] { (byte)(highBits & 0x0f), (byte)(highBits >> 4) }).ToArray();
@@ -66,7 +66,7 @@ namespace MultiSportFirmwareReprogrammer.Tests
         /// <summary>
         /// An API frame: 0x7e, then length, data and checksum, each of 0x7e 0x7d 0x11 0x13 escaped.
         /// </summary>
-        private static byte[] ApiFrame(byte[] data)
+        internal static byte[] ApiFrame(byte[] data)
         {
             var body = new[] { (byte)(data.Length >> 8), (byte)data.Length }.Concat(data)
                 .Concat(new[] { (byte)(0xff - data.Sum(b => b)) });
@@ -81,7 +81,7 @@ namespace MultiSportFirmwareReprogrammer.Tests
         /// <summary>
         /// Finds the first whole API frame in what the program sent, and gives its data.
         /// </summary>
-        private static bool TryApiFrame(byte[] received, out byte[] data)
+        internal static bool TryApiFrame(byte[] received, out byte[] data)
         {
             data = null;
             var unescaped = new List<byte>();
@@ -103,6 +103,35 @@ namespace MultiSportFirmwareReprogrammer.Tests
             byte[] data = null;
             _device.WaitFor(received => TryApiFrame(received, out data));
             return data;
+        }
+
+        /// <summary>
+        /// Waits for the enter-direct-radio-mode command, confirms it, and gives its escape sequence.
+        /// </summary>
+        internal static byte[] EnterDirectRadioMode(PtyDevice device)
+        {
+            var at = device.WaitFor(0x81, 0x1f, 0x0f, 0x04);
+            var escape = device.WaitFor(received => received.Length >= at + 10).Skip(at + 4).Take(6).ToArray();
+            device.Clear();
+            device.Write(Frame(0x0f, 0x04));
+            return escape;
+        }
+
+        /// <summary>
+        /// Plays the adapter through one time-of-day command: direct radio mode is confirmed, "on"
+        /// must go to mac before the escape, and leaving direct radio mode is confirmed.
+        /// </summary>
+        internal static void PlayTimeOfDayOn(PtyDevice device, byte[] mac)
+        {
+            var escape = EnterDirectRadioMode(device);
+            var sent = device.WaitFor(received => received.Length > 6 && received.Skip(received.Length - 6).SequenceEqual(escape));
+
+            Assert.True(TryApiFrame(sent, out var command));
+            Assert.Equal(mac, command.Skip(2).Take(8));
+            Assert.Equal(new byte[] { 0x80, 0x03, 0x1f, 0x1b, 0x03, 0x40, 0x00 }, command.Skip(11).Select(Encryptor.UnmapByte));
+
+            device.Clear();
+            device.Write(Frame(0x0f, 0x05));
         }
 
         private static void WaitUntil(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 5000));
@@ -250,18 +279,8 @@ namespace MultiSportFirmwareReprogrammer.Tests
         public void SetsTimeOfDayOnASubDeviceOverTheRadio()
         {
             _service.ChangeTimeOfDay(true, false, new PhysicalAddress(ClockMac));
-            var escape = _device.WaitFor(received => received.Length >= 10).Skip(4).Take(6).ToArray();
-            _device.Clear();
 
-            _device.Write(Frame(0x0f, 0x04));
-            var sent = _device.WaitFor(received => received.Length > 6 && received.Skip(received.Length - 6).SequenceEqual(escape));
-
-            Assert.True(TryApiFrame(sent, out var command));
-            Assert.Equal(ClockMac, command.Skip(2).Take(8));
-            Assert.Equal(new byte[] { 0x80, 0x03, 0x1f, 0x1b, 0x03, 0x40, 0x00 }, command.Skip(11).Select(Encryptor.UnmapByte));
-
-            _device.Clear();
-            _device.Write(Frame(0x0f, 0x05));
+            PlayTimeOfDayOn(_device, ClockMac);
             Thread.Sleep(300);
             _service.RequestProductId();
             Assert.Equal(new byte[] { 0x81, 0x1f, 0x00, 0x00 }, _device.WaitFor(received => received.Length >= 4));

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using MultiSportFirmwareReprogrammer.Services;
 using Xunit;
 using static MultiSportFirmwareReprogrammer.Tests.SerialCommServiceTests;
 
@@ -81,8 +80,7 @@ namespace MultiSportFirmwareReprogrammer.Tests
                     Assert.Equal(ScoreboardMac, notify.Skip(2).Take(8));
                     adapter.Clear();
                     // The scoreboard reports the upload complete; the start then has to leave direct radio mode.
-                    adapter.Write(ApiFrame(new byte[] { 0x80 }.Concat(ScoreboardMac).Concat(new byte[] { 0x28, 0x00 })
-                        .Concat(new byte[] { 0x80, 0x04, 0x1f, 0x0b, 0x2a, 0x00 }.Select(Encryptor.MapByte)).ToArray()));
+                    adapter.Write(RadioFrame(ScoreboardMac, new byte[] { 0x80, 0x04, 0x1f, 0x0b, 0x2a, 0x00 }));
                     adapter.WaitFor(escape);
                     adapter.Clear();
                     adapter.Write(Frame(0x0f, 0x05));

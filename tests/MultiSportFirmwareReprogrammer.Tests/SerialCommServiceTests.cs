@@ -79,6 +79,13 @@ namespace MultiSportFirmwareReprogrammer.Tests
         }
 
         /// <summary>
+        /// A radio packet received from the sub-device at mac: a 64-bit receive API frame with
+        /// signal strength 0x28, no options, and the payload mapped as the radio carries it.
+        /// </summary>
+        internal static byte[] RadioFrame(byte[] mac, byte[] payload) =>
+            ApiFrame(new byte[] { 0x80 }.Concat(mac).Concat(new byte[] { 0x28, 0x00 }).Concat(payload.Select(Encryptor.MapByte)).ToArray());
+
+        /// <summary>
         /// Finds the first whole API frame in what the program sent, and gives its data.
         /// </summary>
         internal static bool TryApiFrame(byte[] received, out byte[] data)
@@ -261,8 +268,7 @@ namespace MultiSportFirmwareReprogrammer.Tests
 
             _device.Clear();
             var request = new byte[] { 0x80, 0x07, 0x1f, 0x09, 0x03, 0x00, 0x02, (0x9f + 0x09 + 0x03 + 0x02) & 0x7f, 0x00 };
-            _device.Write(ApiFrame(new byte[] { 0x80 }.Concat(ScoreboardMac).Concat(new byte[] { 0x28, 0x00 })
-                .Concat(request.Select(Encryptor.MapByte)).ToArray()));
+            _device.Write(RadioFrame(ScoreboardMac, request));
             var packet = WaitForApiFrame();
 
             Assert.Equal(ScoreboardMac, packet.Skip(2).Take(8));

@@ -119,9 +119,10 @@ namespace MultiSportFirmwareReprogrammer.Helpers
     private void OnTimeoutTimerElapsed(object sender, EventArgs e)
     {
       // The handler receives the boxed frame id as sender. It runs on a thread-pool thread, not
-      // the UI thread.
-      if (ExternalTimeoutHandler != null)
-        ExternalTimeoutHandler(_frameId, e);
+      // the UI thread, and is skipped when StopTimeoutTimer has already released the frame.
+      var frameId = _frameId;
+      if (frameId != -1 && ExternalTimeoutHandler != null)
+        ExternalTimeoutHandler(frameId, e);
     }
 
     /// <summary>

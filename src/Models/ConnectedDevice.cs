@@ -17,7 +17,7 @@ namespace MultiSportFirmwareReprogrammer.Models
     /// </summary>
     public ConnectedDevice()
     {
-      // This subscription is made only on the collection created with the instance.
+      // The SubDevices setter moves this subscription to any collection assigned later.
       _subDevices.ItemChanged += SubDevicesItemChanged;
     }
 
@@ -192,7 +192,11 @@ namespace MultiSportFirmwareReprogrammer.Models
         {
           return;
         }
+        if (_subDevices != null)
+          _subDevices.ItemChanged -= SubDevicesItemChanged;
         _subDevices = value;
+        if (_subDevices != null)
+          _subDevices.ItemChanged += SubDevicesItemChanged;
         RaisePropertyChanged("SubDevices");
       }
     }

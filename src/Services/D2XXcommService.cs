@@ -125,6 +125,7 @@ namespace MultiSportFirmwareReprogrammer.Services
       {
         for (var i = 1; i < 16; i++)
         {
+          _frames[i]?.StopTimeoutTimer();
           _frames[i] = null;
         }
       }
@@ -223,7 +224,7 @@ namespace MultiSportFirmwareReprogrammer.Services
 
     ~D2XXcommService()
     {
-      Dispose(disposing: true);
+      Dispose(disposing: false);
     }
 
     private TransmittedMessage FreeMessageFrame(int frame)
@@ -627,8 +628,9 @@ namespace MultiSportFirmwareReprogrammer.Services
         // finally, send that baby!
         _ftdiDevice.Write(dataToSend);
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        _logger.Log(string.Format("{0}: {1}", debugStr, ex.Message), Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
       }
     }
 

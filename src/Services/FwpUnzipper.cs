@@ -54,7 +54,7 @@ namespace MultiSportFirmwareReprogrammer.Services
 				var s19File = allChildFiles.FirstOrDefault(file => file.Extension.ToLower() == ".s19");
 				var xmlFile = allChildFiles.FirstOrDefault(file => file.Extension.ToLower() == ".xml");
 
-				if (s19File == null && xmlFile == null)
+				if (s19File == null || xmlFile == null)
 				{
 					return false;
 				}

@@ -33,7 +33,7 @@ namespace MultiSportFirmwareReprogrammer.Services
 			if (pattern.Length > arrayToSearch.Length)
 				return -1;
 
-			for (int i = 0; i < (arrayToSearch.Length - pattern.Length); i++)
+			for (int i = 0; i <= (arrayToSearch.Length - pattern.Length); i++)
 			{
 				bool found = true;
 				for (int j = 0; j < pattern.Length; j++)
@@ -114,7 +114,9 @@ namespace MultiSportFirmwareReprogrammer.Services
 					string dataString;
 
 					// Only S1, S2 and S3 data records are loaded, with 2-, 3- and 4-byte
-					// addresses; all other record types are skipped.
+					// addresses; all other record types and blank lines are skipped.
+					if (line.Length < 2)
+						continue;
 					switch (line.Substring(0, 2))
 					{
 						case "S1":
@@ -141,9 +143,8 @@ namespace MultiSportFirmwareReprogrammer.Services
 						if (address + i < _data.Length)
 						{
 							_data[address + i] = value;
-							// Holds the address of the last byte written, which is not always the
-							// highest address if records come out of order.
-							_endOfData = address + i;
+							// Holds the highest address written, whatever order the records come in.
+							_endOfData = Math.Max(_endOfData, address + i);
 						}
 						else
 						{

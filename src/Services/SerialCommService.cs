@@ -94,9 +94,9 @@ namespace MultiSportFirmwareReprogrammer.Services
         // This is the Destructor, called by the Garbage Collector
         ~SerialCommService()
         {
-            // Both the finalizer and Dispose pass true, so the port is shut down and closed even
-            // during finalization.
-            Dispose(true);
+            // The finalizer passes false and touches nothing, since the port may already have been
+            // finalized.
+            Dispose(false);
         }
 
         // Disposes the serial port if it is open.
@@ -701,6 +701,7 @@ namespace MultiSportFirmwareReprogrammer.Services
                                 _serialPort.Write(CommandGetSubDevices, 0, CommandGetSubDevices.Length);
                                 break;
                             case PendingCommand.CommandWirelessAdapterEnterFirmwareMode:
+                                _startingFirmwareUpload = true;
                                 _serialPort.Write(CommandWirelessAdapterEnterFirmwareMode, 0, CommandWirelessAdapterEnterFirmwareMode.Length);
                                 break;
                             case PendingCommand.CommandWirelessAdapterEnterDirectRadioMode:
@@ -1226,7 +1227,8 @@ namespace MultiSportFirmwareReprogrammer.Services
                     _serialPort.Close();
                 }
 
-                // Errors are only logged. _comPort changes only when the port actually opens.
+                // Errors are only logged; a rejected port name leaves the port closed. _comPort
+                // changes only when the port actually opens.
                 try
                 {
                     _serialPort.PortName = comPort;
@@ -1234,14 +1236,17 @@ namespace MultiSportFirmwareReprogrammer.Services
                 catch (ArgumentNullException)
                 {
                     _logger.Log("ArgumentNullException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
+                    return;
                 }
                 catch (ArgumentException)
                 {
                     _logger.Log("ArgumentException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
+                    return;
                 }
                 catch (InvalidOperationException)
                 {
                     _logger.Log("InvalidOperationException: SetupSerialPort", Microsoft.Practices.Prism.Logging.Category.Exception, Priority.None);
+                    return;
                 }
                 try
                 {

@@ -56,6 +56,10 @@ namespace MultiSportFirmwareReprogrammer.Tests
             expected[0x102] = 0xC2;
             expected[0x103] = 0xC3;
             Assert.Equal(expected, image);
+
+            var reversed = Path.Combine(directory, "reversed.s19");
+            File.WriteAllLines(reversed, File.ReadAllLines(s19Path).Reverse());
+            Assert.Equal(3, new S19ParserService().GetParserForFile(reversed, 0xEE).PacketCount);
         }
 
         [Fact]

@@ -248,6 +248,24 @@ namespace MultiSportFirmwareReprogrammer.Tests
         }
 
         [Fact]
+        public void UploadsFirmwareToTheAdapterItselfOnceOutOfDirectRadioMode()
+        {
+            IdentifyAdapter();
+            _service.EnterDirectRadioMode();
+            var escape = EnterDirectRadioMode(_device);
+            Thread.Sleep(300);
+
+            _service.UploadFirmware(Firmware.UploadImage());
+            _device.WaitFor(escape);
+            _device.Clear();
+            _device.Write(Frame(0x0f, 0x05));
+            _device.WaitFor(0x81, 0x1f, 0x0f, 0x01);
+            _device.Clear();
+            _device.Write(Frame(0x0f, 0x01));
+            _device.WaitFor(0x81, 0x1f, 0x08, 0x03, 0x00, 0x02, 0x2d);
+        }
+
+        [Fact]
         public void UploadsFirmwareOverTheRadioToASubDevice()
         {
             var adapter = IdentifyAdapter();

@@ -444,8 +444,6 @@ namespace MultiSportFirmwareReprogrammer.Services
         return;
       }
 
-      var debugOutput = message.ToString();
-
       // Some response is being received from board.
       ProcessResponse(message, receivedAt);
     }

@@ -1340,8 +1340,7 @@ namespace MultiSportFirmwareReprogrammer.Services
         {
             var sendPacket = new List<byte>();
 
-            var id = _frameID++;
-            var frameId = id;
+            var frameId = _frameID++;
 
             // Frame IDs run from 1 to 255 and skip 0.
             if (_frameID == 0x00) _frameID = 0x01;

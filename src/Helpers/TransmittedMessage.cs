@@ -75,7 +75,7 @@ namespace MultiSportFirmwareReprogrammer.Helpers
         // frames as FF 01 00 00 01 03 C1. The cast keeps only the low 8 bits.
         var ret = new List<byte>(Data.Count + 4)
         {
-          0xFF, (byte) (Data.Count + -2), 0x00, 0x00
+          0xFF, (byte) (Data.Count - 2), 0x00, 0x00
         };
         ret.AddRange(Data);
         return ret;

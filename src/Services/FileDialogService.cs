@@ -34,10 +34,10 @@ namespace MultiSportFirmwareReprogrammer.Services
 		{
 			// The filter index of the dialog starts at 1, so the list position is offset by one; a
 			// default type not in the list leaves the filter index as it is.
-			var defaultFileIndax = fileTypes.ToList().IndexOf(defaultFileType);
-			if (defaultFileIndax >= 0)
+			var defaultFileIndex = fileTypes.ToList().IndexOf(defaultFileType);
+			if (defaultFileIndex >= 0)
 			{
-				dialog.FilterIndex = defaultFileIndax + 1;
+				dialog.FilterIndex = defaultFileIndex + 1;
 			}
 
 			if (!string.IsNullOrEmpty(defaultFileName))
@@ -58,10 +58,10 @@ namespace MultiSportFirmwareReprogrammer.Services
 			// gives an empty result.
 			if (result == true)
 			{
-				defaultFileIndax = dialog.FilterIndex - 1;
+				defaultFileIndex = dialog.FilterIndex - 1;
 				// Maps the filter the user chose back to its FileType; an index out of range gives
 				// the default value.
-				var selectedFileType = fileTypes.ElementAtOrDefault(defaultFileIndax);
+				var selectedFileType = fileTypes.ElementAtOrDefault(defaultFileIndex);
 				return new FileDialogResult(dialog.FileName, selectedFileType);
 			}
 
